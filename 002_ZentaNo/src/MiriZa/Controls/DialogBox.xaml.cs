@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace MiriZa.Controls
+{
+    /// <summary>
+    /// Info comes first, so default(DialogKind) is Info.
+    /// </summary>
+    public enum DialogKind { Info, Success, Warning, Error }
+}
