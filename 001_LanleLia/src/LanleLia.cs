@@ -759,6 +759,13 @@ internal static partial class Installer
 
     // COM-Schnittstelle für Verknüpfungen.
 
+    /// <summary>Die COM-Klasse CLSID_ShellLink, die IShellLinkW liefert.</summary>
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink
+    {
+    }
+
     [ComImport]
     [Guid("000214F9-0000-0000-C000-000000000046")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
