@@ -3,7 +3,6 @@ using System.Net; // WebUtility
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using QuaraTia.Net;
 
 namespace MiriZa.Services
 {

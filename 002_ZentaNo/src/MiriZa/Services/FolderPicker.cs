@@ -26,7 +26,7 @@ namespace MiriZa.Services
 			IFileDialog dialog = null;
 			try
 			{
-				dialog = (IFileDialog)new FileOpenDialogCoClass();
+				dialog = (IFileDialog)new VELTAVIO.Services.FolderPicker.FileOpenDialogCoClass();
 
 				uint options;
 				dialog.GetOptions(out options);

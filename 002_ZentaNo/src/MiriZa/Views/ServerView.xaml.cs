@@ -9,6 +9,7 @@ namespace MiriZa.Views
 
     using MiriZa.Controls;
     using MiriZa.Services;
+    using FolderPicker = VELTAVIO.Services.FolderPicker;
 
     /// <summary>
     /// Экран одного сервера: его онлайн, персонаж, плагины и кнопка «ИГРАТЬ», которая запускает Rust через Steam.

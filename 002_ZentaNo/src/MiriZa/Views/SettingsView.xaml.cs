@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using MiriZa.Controls;
 using MiriZa.Services;
+using FolderPicker = VELTAVIO.Services.FolderPicker;
 
 namespace MiriZa.Views
 {

@@ -1,7 +1,16 @@
+using System.Collections.Generic;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace RenviNia.Services
 {
+    /// <summary>
+    /// Denied is an outcome separate from Rejected. Ok is first, so an unset ApiStatus reads as Ok.
+    /// </summary>
+    internal enum ApiStatus { Ok, Rejected, Unavailable, Denied }
+
     // Результат входа и проверки связи с сайтом.
     // Отказ сервера (неверный пароль, сессия устарела, блокировка) нельзя смешивать с недоступностью.
     internal sealed class AuthResult
@@ -57,6 +66,9 @@ namespace RenviNia.Services
     {
         Task<AuthResult> LoginAsync(string login, string password);
         Task<AuthResult> ValidateSessionAsync(Session session);
+        /// <summary>
+        /// Only the session and server id are needed to prepare a join here.
+        /// </summary>
         Task<AuthResult> PrepareJoinAsync(Session session, int serverId);
         Task LogoutAsync(Session session);
         Task<ApiResult<System.Collections.Generic.List<ServerInfo>>> GetServersAsync(Session session);

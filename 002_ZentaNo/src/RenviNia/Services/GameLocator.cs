@@ -7,6 +7,23 @@ using Microsoft.Win32;
 
 namespace RenviNia.Services
 {
+    // Что лаунчер нашёл на компьютере игрока.
+    internal sealed class GameLocation
+    {
+        /// <summary>
+        /// The found flags depend only on whether a path is null. Locate sets a path only after the
+        /// exe has been seen in that folder.
+        /// </summary>
+        public bool GtaFound { get { return GtaPath != null; } }
+        public bool FivemFound { get { return FivemPath != null; } }
+
+        public string GtaPath;      // папка, где лежит GTA5.exe
+        public string FivemPath;    // папка, где лежит FiveM.exe
+
+        // Готово к игре: найдены и GTA V, и FiveM.
+        public bool Ready { get { return GtaFound && FivemFound; } }
+    }
+
     // Поиск FiveM и GTA V: проверенный путь -> вместе с лаунчером -> автопоиск.
     // FiveM ищем по имени exe: папка FiveM расположена по-разному на ПК разных игроков, путь жёстко не задаём.
     internal static class GameLocator

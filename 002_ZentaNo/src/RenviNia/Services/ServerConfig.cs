@@ -11,6 +11,12 @@ namespace RenviNia.Services
         public string ApiUrl = "https://calraro.example/games/api/gtav/";
 
         /// <summary>
+        /// Where FivemInstaller downloads FiveM.exe from. The client installs the rest of its files
+        /// itself on first start.
+        /// </summary>
+        public string FivemUrl = "https://runtime.fivem.net/client/FiveM.exe";
+
+        /// <summary>
         /// Always returns the built-in defaults and reads nothing.
         /// </summary>
         public static ServerConfig Load()

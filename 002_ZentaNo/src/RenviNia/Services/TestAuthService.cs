@@ -21,7 +21,7 @@ namespace RenviNia.Services
                       && string.Equals(password, TestPassword, System.StringComparison.Ordinal);
             // The result carries the constant login, not the typed text, so the session always has
             // one spelling whatever case or spaces were entered.
-            return Task.FromResult(ok ? AuthResult.Ok(TestLogin) : AuthResult.Rejected("Неверный логин или пароль"));
+            return Task.FromResult(ok ? AuthResult.Ok(TestLogin, null) : AuthResult.Rejected("Неверный логин или пароль"));
         }
 
         public Task<AuthResult> ValidateSessionAsync(Session session)
@@ -59,7 +59,7 @@ namespace RenviNia.Services
         public Task<ApiResult<string>> CreateAccountAsync(Session session, int serverId, string nick)
         {
             // This always fails, because the only listed server already reports a character.
-            return Task.FromResult(ApiResult<string>.Fail(ApiStatus.Unavailable, "На этом сервере у вас уже есть персонаж."));
+            return Task.FromResult(ApiResult<string>.Fail(ApiStatus.Unavailable, "На этом сервере у вас уже есть персонаж.", false));
         }
 
         public Task<ApiResult<Dictionary<int, ServerStatus>>> GetStatusesAsync(Session session)

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 
 using RenviNia.Controls;
 using RenviNia.Services;
+using FolderPicker = VELTAVIO.Services.FolderPicker;
 
 namespace RenviNia.Views
 {

@@ -136,5 +136,15 @@ namespace VELTAVIO.Services
         private static extern int SHCreateItemFromParsingName(
             [MarshalAs(UnmanagedType.LPWStr)] string path, IntPtr bindContext,
             ref Guid riid, [MarshalAs(UnmanagedType.Interface)] out IShellItem item);
+
+        /// <summary>
+        /// CLSID_FileOpenDialog: the Shell object behind IFileDialog. The other pickers create it
+        /// from here too.
+        /// </summary>
+        [ComImport]
+        [Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        internal class FileOpenDialogCoClass
+        {
+        }
     }
 }
