@@ -1004,7 +1004,7 @@ namespace VELTAVIO.Views
             {
                 return;
             }
-            if (_location.GameFound && _location.Samp != SampState.NotInstalled)
+            if (_location.GameFound && _location.Samp != SampState.Missing)
             {
                 return;
             }
@@ -1279,12 +1279,12 @@ namespace VELTAVIO.Views
                     false);
                 return;
             }
-            if (_location.Samp == SampState.NotInstalled && _sampError != null)
+            if (_location.Samp == SampState.Missing && _sampError != null)
             {
                 SetHint("Клиент SA-MP не установлен", _sampError, true);
                 return;
             }
-            if (_location.Samp == SampState.NotInstalled)
+            if (_location.Samp == SampState.Missing)
             {
                 SetHint("Клиент SA-MP не установлен",
                     "Нажмите «Установить» в плашке «Клиент SA-MP» — лаунчер скачает и поставит его сам",

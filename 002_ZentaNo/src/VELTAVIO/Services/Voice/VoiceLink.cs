@@ -5,6 +5,18 @@ using System.Threading;
 
 namespace VELTAVIO.Services.Voice
 {
+    internal enum VoiceLinkState { Connecting, NotInGame, Ready, Rejected }
+
+    internal struct VoiceGain
+    {
+        public int Speaker;
+        /// <summary>
+        /// Each channel gain is a byte, ranging 0 to 255.
+        /// </summary>
+        public byte Left;
+        public byte Right;
+    }
+
     // UDP-связка голосового чата с прокси: рукопожатие, keepalive, приём кадров.
     // Голос в чистом UDP — потерянный кадр не должен задерживать следующие (в TCP
     // пакеты стояли бы в очереди за потерянным).
