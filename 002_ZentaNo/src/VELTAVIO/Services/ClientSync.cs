@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace VELTAVIO.Services
@@ -32,7 +35,179 @@ namespace VELTAVIO.Services
         /// </summary>
         public static void Run(GateClient gate, string gameFolder, IProgress<SyncProgress> progress, CancellationToken cancel)
         {
-            throw new NotImplementedException();
+            List<ManifestEntry> manifest;
+            try
+            {
+                manifest = gate.GetManifestAsync(cancel).GetAwaiter().GetResult();
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Файлы клиента: сбой получения манифеста — " + ex.Message);
+                manifest = null;
+            }
+            if (manifest == null)
+            {
+                throw new SyncException("Не удалось получить список файлов клиента с сервера. Проверьте интернет и попробуйте ещё раз.");
+            }
+
+            string root = Path.GetFullPath(gameFolder);
+            HashCache cache = HashCache.Load();
+            try
+            {
+                // Сначала проверка: какие файлы нужно скачать.
+                var stale = new List<KeyValuePair<ManifestEntry, string>>();
+                long total = 0;
+                for (int i = 0; i < manifest.Count; i++)
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    ManifestEntry entry = manifest[i];
+                    // Every path is checked before anything is written.
+                    string target = Resolve(root, entry.Path);
+                    Report(progress, false, i + 1, manifest.Count, entry.Path, 0, 0);
+                    if (!IsCurrent(cache, target, entry))
+                    {
+                        stale.Add(new KeyValuePair<ManifestEntry, string>(entry, target));
+                        total += Math.Max(0, entry.Size);
+                    }
+                }
+
+                // Затем докачка: счётчики байт общие для всех файлов.
+                long done = 0;
+                for (int i = 0; i < stale.Count; i++)
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    ManifestEntry entry = stale[i].Key;
+                    string target = stale[i].Value;
+                    int index = i + 1;
+                    long before = done;
+                    Report(progress, true, index, stale.Count, entry.Path, done, total);
+                    Download(gate, entry, target, cancel,
+                        bytes => Report(progress, true, index, stale.Count, entry.Path, before + bytes, total));
+                    cache.Remember(target, entry.Sha256.ToLowerInvariant());
+                    done = before + Math.Max(0, entry.Size);
+                }
+                if (stale.Count > 0)
+                {
+                    Log.Write("Файлы клиента: обновлено " + stale.Count + " из " + manifest.Count + ", " + FormatSize(total) + ".");
+                }
+            }
+            finally
+            {
+                cache.Save();
+            }
+        }
+
+        /// <summary>
+        /// Полный путь файла манифеста внутри папки игры. Either slash separates folders; a rooted
+        /// path, ".." that climbs out, or anything that does not resolve inside the folder throws
+        /// SyncException.
+        /// </summary>
+        internal static string Resolve(string root, string relative)
+        {
+            string full = null;
+            if (!string.IsNullOrWhiteSpace(relative))
+            {
+                string local = relative.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+                try
+                {
+                    full = Path.IsPathRooted(local) ? null : Path.GetFullPath(Path.Combine(root, local));
+                }
+                catch (Exception)
+                {
+                    full = null;
+                }
+            }
+            string prefix = root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (full == null || !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || full.Length == prefix.Length)
+            {
+                throw new SyncException("Список файлов сервера содержит недопустимый путь: " + relative);
+            }
+            return full;
+        }
+
+        /// <summary>Файл на месте и его сумма совпадает с манифестом.</summary>
+        private static bool IsCurrent(HashCache cache, string target, ManifestEntry entry)
+        {
+            try
+            {
+                var info = new FileInfo(target);
+                // A size mismatch is settled without reading the file.
+                return info.Exists && info.Length == entry.Size
+                    && string.Equals(cache.HashOf(info), entry.Sha256, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (Exception)
+            {
+                // An unreadable file is downloaded again.
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Скачивает файл рядом с целью, проверяет SHA-256 и только тогда заменяет им прежний.
+        /// </summary>
+        private static void Download(GateClient gate, ManifestEntry entry, string target, CancellationToken cancel, Action<long> progress)
+        {
+            string part = target + ".part";
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                gate.DownloadFileAsync(entry.Path, part, progress, cancel).GetAwaiter().GetResult();
+                string hash;
+                using (var stream = File.OpenRead(part))
+                using (var sha = SHA256.Create())
+                {
+                    hash = GateClient.ToHex(sha.ComputeHash(stream));
+                }
+                if (!string.Equals(hash, entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(part);
+                    throw new SyncException("Файл " + entry.Path + " скачался с ошибкой (контрольная сумма не совпала). Попробуйте ещё раз.");
+                }
+                // Pre-Core File.Move does not overwrite.
+                if (File.Exists(target))
+                {
+                    File.Delete(target);
+                }
+                File.Move(part, target);
+            }
+            catch (SyncException)
+            {
+                throw;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                Log.Write("Файлы клиента: сбой записи " + target + " — " + ex.Message);
+                throw new SyncException("Не удалось записать файл " + entry.Path + ". Закройте игру, если она запущена, и проверьте, что на диске есть место.");
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Файлы клиента: сбой скачивания " + entry.Path + " — " + ex.Message);
+                throw new SyncException("Не удалось скачать файл " + entry.Path + ". Проверьте интернет и попробуйте ещё раз.");
+            }
+        }
+
+        private static void Report(IProgress<SyncProgress> progress, bool downloading, int index, int count, string file, long done, long total)
+        {
+            if (progress != null)
+            {
+                progress.Report(new SyncProgress
+                {
+                    Downloading = downloading,
+                    FileIndex = index,
+                    FileCount = count,
+                    File = file,
+                    DoneBytes = done,
+                    TotalBytes = total
+                });
+            }
         }
 
         /// <summary>

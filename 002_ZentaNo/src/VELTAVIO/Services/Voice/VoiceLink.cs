@@ -157,7 +157,8 @@ namespace VELTAVIO.Services.Voice
         private void ReceiveLoop()
         {
             var buffer = new byte[2048];
-            EndPoint any = new IPEndPoint(IPAddress.Any, 0);
+            // The endpoint must be of the socket's family, or ReceiveFrom throws at once.
+            EndPoint any = new IPEndPoint(_gate.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
             while (!_closed)
             {
                 int length;
