@@ -38,18 +38,25 @@ namespace RenviNia.Services
 
             var startInfo = new ProcessStartInfo(Path.Combine(fivemFolder, GameLocator.FivemExe))
             {
-                Arguments = "+connect " + address,
+                Arguments = LaunchArguments(address),
                 WorkingDirectory = fivemFolder,
                 UseShellExecute = false
             };
             Process.Start(startInfo);
         }
 
+        /// <summary>Аргументы FiveM.exe: подключение к серверу host:port.</summary>
+        internal static string LaunchArguments(string address)
+        {
+            // For example, "gta.example.net:30120" gives "+connect gta.example.net:30120".
+            return "+connect " + address;
+        }
+
         /// <summary>
         /// Sets IVPath in FiveM.app\CitizenFX.ini, the copy GameLocator reads first. An existing
         /// IVPath line is replaced, other lines are kept, and a missing [Game] section is added.
         /// </summary>
-        private static void WriteGtaPath(string fivemFolder, string gtaFolder)
+        internal static void WriteGtaPath(string fivemFolder, string gtaFolder)
         {
             string appFolder = Path.Combine(fivemFolder, "FiveM.app");
             string ini = Path.Combine(appFolder, "CitizenFX.ini");

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -7,6 +8,11 @@ namespace RenviNia.Services
     // Модели серверов и учётной записи для экранов списка и выбора сервера.
     internal sealed class ServerInfo
     {
+        // Латинские ники Имя_Фамилия: каждый фрагмент с заглавной буквы, остальные строчные.
+        private static readonly Regex RoleplayNick = new Regex(@"\A[A-Z][a-z]{1,15}_[A-Z][a-z]{1,15}\z");
+        // Прочие ники — латиница/цифры/_ . - от 3 до 32 знаков.
+        private static readonly Regex PlainNick = new Regex(@"\A[A-Za-z0-9_.\-]{3,32}\z");
+
         public int Id;
         public string Name = "";
         public string Mode = "";
@@ -23,6 +29,20 @@ namespace RenviNia.Services
         public bool HasAccount { get { return !string.IsNullOrWhiteSpace(AccountNick); } }
         public bool CanPlay;                         // сервер разрешил вход этому сайт-аккаунту
         public string AccountProblem = "";           // почему сервер не разрешил
+
+        /// <summary>
+        /// Mode "rp" in any letter case selects the stricter nick pattern.
+        /// </summary>
+        public bool Roleplay
+        {
+            get { return string.Equals(Mode, "rp", StringComparison.OrdinalIgnoreCase); }
+        }
+
+        // Ник, который сервер примет: Имя_Фамилия на RP-серверах, иначе простой латинский ник.
+        public bool NickAllowed(string nick)
+        {
+            return (Roleplay ? RoleplayNick : PlainNick).IsMatch(nick ?? "");
+        }
 
         // Короткая метка для плиток без иконки: первые буквы слов ("Retro JG" -> "RJ").
         public string Monogram

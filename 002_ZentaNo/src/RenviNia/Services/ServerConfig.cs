@@ -2,7 +2,7 @@ using System;
 
 namespace RenviNia.Services
 {
-    // Настройки лаунчера, зашитые на этапе сборки: адрес API сайта.
+    // Настройки лаунчера, зашитые на этапе сборки: адрес API сайта и адрес загрузки FiveM.
     internal sealed class ServerConfig
     {
         /// <summary>
@@ -16,12 +16,15 @@ namespace RenviNia.Services
         /// </summary>
         public string FivemUrl = "https://runtime.fivem.net/client/FiveM.exe";
 
+        private static readonly ServerConfig Defaults = new ServerConfig();
+
         /// <summary>
-        /// Always returns the built-in defaults and reads nothing.
+        /// Always returns the built-in defaults and reads nothing. Every call gets the same
+        /// instance, so a value changed on it holds for the whole program.
         /// </summary>
         public static ServerConfig Load()
         {
-            return new ServerConfig();
+            return Defaults;
         }
     }
 

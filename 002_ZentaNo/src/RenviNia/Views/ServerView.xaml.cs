@@ -26,11 +26,6 @@ namespace RenviNia.Views
         private bool _refreshingAccount;
         private bool _creatingAccount;
 
-        // Латинские ники Имя_Фамилия: каждый фрагмент с заглавной буквы, остальные строчные.
-        private static readonly Regex RoleplayNick = new Regex(@"\A[A-Z][a-z]{1,15}_[A-Z][a-z]{1,15}\z");
-        // Прочие ники — латиница/цифры/_ . - от 3 до 32 знаков.
-        private static readonly Regex PlainNick = new Regex(@"\A[A-Za-z0-9_.\-]{3,32}\z");
-
         internal ServerView(ShellWindow shell, ServerInfo server)
         {
             InitializeComponent();
@@ -215,8 +210,8 @@ namespace RenviNia.Views
             string nick = (NickBox.Text ?? "").Trim();
             // Mode "rp" in any letter case selects the stricter pattern. With it, "Ivan_Petrov"
             // passes, while "ivan_petrov" and "IVan_Petrov" fail.
-            bool roleplay = String.Equals(_server.Mode, "rp", StringComparison.OrdinalIgnoreCase);
-            if (!(roleplay ? RoleplayNick : PlainNick).IsMatch(nick))
+            bool roleplay = _server.Roleplay;
+            if (!_server.NickAllowed(nick))
             {
                 ShowNickError(nick.Length == 0
                     ? "Введите ник персонажа."
