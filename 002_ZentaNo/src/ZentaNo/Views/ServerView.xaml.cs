@@ -204,7 +204,7 @@ namespace ZentaNo.Views
                 await shell.Dialogs.ShowErrorAsync("Сессия истекла. Войдите в аккаунт заново.");
                 // No user means the session is gone, so send the player back to sign-in instead of
                 // launching.
-                await shell.LogoutAsync(toast: false);
+                await shell.LogoutAsync(confirm: false);
                 return;
             }
 
