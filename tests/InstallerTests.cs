@@ -48,5 +48,21 @@ namespace QuaraTia.Tests
             Assert.Equal(!removeGames, Directory.Exists(Path.Combine(_folder, Installer.GamesFolder)));
             Assert.Null(Installer.InstalledFolder());
         }
+
+        [Fact]
+        public void InstallWritesTheBuiltLauncherAndUninstallRemovesIt()
+        {
+            Installer.Install(new InstallOptions { Folder = _folder }, stage => { });
+
+            string exe = Path.Combine(_folder, Installer.LauncherExe);
+            Assert.Equal(File.ReadAllBytes(typeof(QuaraTia.Hub.HubConfig).Assembly.Location), File.ReadAllBytes(exe));
+            Assert.Equal(_folder, Installer.InstalledFolder());
+            Assert.Equal(_folder, Installer.DefaultFolder);
+
+            Installer.Uninstall(_folder, true, false, stage => { });
+
+            Assert.False(File.Exists(exe));
+            Assert.Null(Installer.InstalledFolder());
+        }
     }
 }
