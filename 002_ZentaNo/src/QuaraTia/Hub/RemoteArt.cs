@@ -165,7 +165,7 @@ namespace QuaraTia.Hub
             return target;
         }
 
-        private static Task<byte[]> DownloadAsync(string url)
+        internal static Task<byte[]> DownloadAsync(string url)
         {
             return Task.Run(delegate
             {
@@ -214,7 +214,7 @@ namespace QuaraTia.Hub
             }
         }
 
-        private static byte[] ReadCache(string url)
+        internal static byte[] ReadCache(string url)
         {
             try
             {
@@ -224,7 +224,7 @@ namespace QuaraTia.Hub
             catch (Exception) { return null; }
         }
 
-        private static void WriteCache(string url, byte[] bytes)
+        internal static void WriteCache(string url, byte[] bytes)
         {
             try
             {

@@ -7,7 +7,8 @@ namespace VELTAVIO.Services
 {
     /// <summary>
     /// Настройки подключения: адрес шлюза, игровой сервер по умолчанию, ссылка на игру и
-    /// установщик SA-MP. Встроенные значения можно заменить файлом samp.json в папке данных.
+    /// установщик SA-MP. Встроенные значения можно заменить файлом samp.json в папке данных
+    /// лаунчера (рядом с launcher.json).
     /// </summary>
     internal sealed class ServerConfig
     {
@@ -50,7 +51,7 @@ namespace VELTAVIO.Services
             var config = new ServerConfig();
             try
             {
-                string path = Path.Combine(AppConfig.DataDirectory, FileName);
+                string path = Path.Combine(HubConfig.DataDirectory, FileName);
                 if (File.Exists(path))
                 {
                     var json = Json.ParseObject(File.ReadAllText(path, Encoding.UTF8));
