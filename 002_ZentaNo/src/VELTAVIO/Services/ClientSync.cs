@@ -35,24 +35,8 @@ namespace VELTAVIO.Services
         /// </summary>
         public static void Run(GateClient gate, string gameFolder, IProgress<SyncProgress> progress, CancellationToken cancel)
         {
-            List<ManifestEntry> manifest;
-            try
-            {
-                manifest = gate.GetManifestAsync(cancel).GetAwaiter().GetResult();
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                Log.Write("Файлы клиента: сбой получения манифеста — " + ex.Message);
-                manifest = null;
-            }
-            if (manifest == null)
-            {
-                throw new SyncException("Не удалось получить список файлов клиента с сервера. Проверьте интернет и попробуйте ещё раз.");
-            }
+            // GateClient reports a failed request as SyncException itself.
+            List<ManifestEntry> manifest = gate.GetManifestAsync(cancel).GetAwaiter().GetResult();
 
             string root = Path.GetFullPath(gameFolder);
             HashCache cache = HashCache.Load();
