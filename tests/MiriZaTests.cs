@@ -204,6 +204,13 @@ namespace QuaraTia.Tests
                 File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "settings.json"), "{\"steamPath\":");
                 LauncherSettings broken = SettingsStore.Load();
                 Assert.Equal(("", "", true), (broken.SteamPath, broken.RustPath, broken.MinimizeOnLaunch));
+
+                // rust.json in the same folder points the site service at another address.
+                string rustJson = Path.Combine(AppConfig.DataDirectory, AppConfig.ServerConfigFileName);
+                File.WriteAllText(rustJson, "{\"apiUrl\":\"http://127.0.0.1:9/rust/\"}");
+                Assert.Equal("http://127.0.0.1:9/rust/", ServerConfig.Load().ApiUrl);
+                File.WriteAllText(rustJson, "{\"apiUrl\":");
+                Assert.Equal(new ServerConfig().ApiUrl, ServerConfig.Load().ApiUrl);
             }
             finally
             {

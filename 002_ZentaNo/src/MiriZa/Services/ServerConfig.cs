@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace MiriZa.Services
 {
@@ -11,11 +12,22 @@ namespace MiriZa.Services
         public string ApiUrl = "https://games-site.example/games/api/rust/";
 
         /// <summary>
-        /// Always returns the built-in defaults; nothing is read from disk.
+        /// The built-in defaults, with the API address from rust.json in the data folder when the
+        /// file holds one. A missing or broken file leaves the defaults.
         /// </summary>
         public static ServerConfig Load()
         {
-            return new ServerConfig();
+            ServerConfig config = new ServerConfig();
+            try
+            {
+                string file = Path.Combine(AppConfig.DataDirectory, AppConfig.ServerConfigFileName);
+                string apiUrl = File.Exists(file) ? Json.GetString(Json.ParseObject(File.ReadAllText(file)), "apiUrl") : null;
+                if (!string.IsNullOrWhiteSpace(apiUrl)) config.ApiUrl = apiUrl.Trim();
+            }
+            catch (Exception)
+            {
+            }
+            return config;
         }
     }
 
