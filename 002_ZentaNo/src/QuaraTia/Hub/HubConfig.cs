@@ -17,6 +17,23 @@ namespace QuaraTia.Hub
         private static string _helpUrl = "https://calraro.example/solutions/help";
         private static string _updateUrl;
 
+        // launcher.json из папки данных читается один раз. Нет файла, он испорчен или адрес
+        // неверен - остаётся адрес по умолчанию.
+        static HubConfig()
+        {
+            try
+            {
+                Dictionary<string, object> json = Json.ParseObject(File.ReadAllText(Path.Combine(DataDirectory, ConfigFileName)));
+                string site = Link(Json.GetString(json, "siteUrl"));
+                if (site != null) { _siteUrl = site.TrimEnd('/'); }
+                _apiUrl = Link(Json.GetString(json, "apiUrl")) ?? _apiUrl;
+                _discordUrl = Link(Json.GetString(json, "discordUrl")) ?? _discordUrl;
+                _helpUrl = Link(Json.GetString(json, "helpUrl")) ?? _helpUrl;
+                _updateUrl = Link(Json.GetString(json, "updateUrl"));
+            }
+            catch (Exception) { }
+        }
+
         public static string SiteUrl { get { return _siteUrl; } }
         public static string ApiUrl { get { return _apiUrl; } }
         public static string DiscordUrl { get { return _discordUrl; } }
