@@ -10,15 +10,27 @@ using System.Threading.Tasks;
 using QuaraTia.Hub;
 using Xunit;
 
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Known to the C# compiler by name; .NET Framework 4.8 does not ship it.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace QuaraTia.Tests
 {
     /// <summary>
     /// The site on 127.0.0.1 and a data folder whose launcher.json points the hub at it. HubConfig
-    /// reads that file once, so every test that touches the hub's settings runs in this collection.
+    /// reads that file once, at its first use anywhere in the test run, so the site is made when
+    /// this assembly loads, before any test can touch HubConfig.
     /// </summary>
-    public sealed class HubSite : IDisposable
+    public sealed class HubSite
     {
         public const string Token = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+        public static HubSite Shared;
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Start() { Shared = new HubSite(); }
 
         readonly HttpListener _listener = new HttpListener();
         public readonly string Url;
@@ -27,7 +39,7 @@ namespace QuaraTia.Tests
         public readonly Dictionary<string, Tuple<int, byte[]>> Routes = new Dictionary<string, Tuple<int, byte[]>>();
         public string LastSession, LastBody;
 
-        public HubSite()
+        HubSite()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -42,6 +54,7 @@ namespace QuaraTia.Tests
                 "{'siteUrl':'" + Url + "site/','apiUrl':'" + Url + "api/','discordUrl':'ftp://nowhere','helpUrl':'" + Url + "help'," +
                 "'updateUrl':'" + Url + "version.json'}"));
             Environment.SetEnvironmentVariable("QUARATIA_DATA", Data);
+            AppDomain.CurrentDomain.ProcessExit += delegate { _listener.Close(); Directory.Delete(Data, true); };
         }
 
         public static string J(string text) { return text.Replace('\'', '"'); }
@@ -67,26 +80,17 @@ namespace QuaraTia.Tests
                 context.Response.Close();
             }
         }
-
-        public void Dispose()
-        {
-            _listener.Close();
-            Environment.SetEnvironmentVariable("QUARATIA_DATA", null);
-            Directory.Delete(Data, true);
-        }
     }
 
-    [CollectionDefinition("Hub")]
-    public class HubCollection : ICollectionFixture<HubSite> { }
-
-    /// <summary>The hub's site jobs, called as MainWindow and NewsPage call them.</summary>
+    /// <summary>
+    /// The hub's site jobs, called as MainWindow and NewsPage call them; one collection, since they
+    /// share the site's routes.
+    /// </summary>
     [Collection("Hub")]
     public class HubSiteTests
     {
-        readonly HubSite _site;
+        readonly HubSite _site = HubSite.Shared;
         readonly HubApi _api = new HubApi(HubConfig.ApiUrl);
-
-        public HubSiteTests(HubSite site) { _site = site; }
 
         [Fact]
         public void SettingsFileGivesAddresses()
@@ -156,7 +160,7 @@ namespace QuaraTia.Tests
         [InlineData("bad code", null)]
         [InlineData("", null)]
         [InlineData("a23456789012345678901234567890123", null)]
-        public async Task GameCodeIsLowercasedOrDropped(string code, string kept)
+        public async Task GameCodeIsLowercasedOrDropped(string code, string? kept)
         {
             _site.Answer("/api/session.php", 200, "{'success':true,'username':'Player','games':[{'code':'" + code + "'}]}");
             HubReply reply = await _api.SessionAsync(HubSite.Token);
@@ -164,16 +168,16 @@ namespace QuaraTia.Tests
         }
 
         [Theory]
-        [InlineData(401, "{'success':false}", HubStatus.Rejected)]
-        [InlineData(403, "{'success':false,'error':'Сессия закрыта'}", HubStatus.Rejected)]
-        [InlineData(400, "{'success':false}", HubStatus.Unavailable)]
-        [InlineData(400, "<html>", HubStatus.Missing)]
-        [InlineData(502, "<html>", HubStatus.Unavailable)]
-        [InlineData(200, "{'success':false}", HubStatus.Unavailable)]
-        public async Task SessionReplyStatusMapsToHubStatus(int status, string body, HubStatus expected)
+        [InlineData(401, "{'success':false}", "Rejected")]
+        [InlineData(403, "{'success':false,'error':'Сессия закрыта'}", "Rejected")]
+        [InlineData(400, "{'success':false}", "Unavailable")]
+        [InlineData(400, "<html>", "Missing")]
+        [InlineData(502, "<html>", "Unavailable")]
+        [InlineData(200, "{'success':false}", "Unavailable")]
+        public async Task SessionReplyStatusMapsToHubStatus(int status, string body, string expected)
         {
             _site.Answer("/api/session.php", status, body);
-            Assert.Equal(expected, (await _api.SessionAsync(HubSite.Token)).Status);
+            Assert.Equal(expected, (await _api.SessionAsync(HubSite.Token)).Status.ToString());
         }
 
         [Fact]
@@ -191,14 +195,14 @@ namespace QuaraTia.Tests
         }
 
         [Theory]
-        [InlineData(404, "", GameLoginStatus.Unavailable, false)]
-        [InlineData(403, "{'success':false,'error':'Нет доступа'}", GameLoginStatus.Rejected, true)]
-        [InlineData(503, "<html>", GameLoginStatus.Unavailable, true)]
-        public async Task EnterReplyStatusMapsToResult(int status, string body, GameLoginStatus expected, bool stillSupported)
+        [InlineData(404, "", "Unavailable", false)]
+        [InlineData(403, "{'success':false,'error':'Нет доступа'}", "Rejected", true)]
+        [InlineData(503, "<html>", "Unavailable", true)]
+        public async Task EnterReplyStatusMapsToResult(int status, string body, string expected, bool stillSupported)
         {
             _site.Answer("/api/enter.php", status, body);
             var api = new HubApi(HubConfig.ApiUrl);
-            Assert.Equal(expected, (await api.EnterAsync(HubSite.Token, "rust")).Status);
+            Assert.Equal(expected, (await api.EnterAsync(HubSite.Token, "rust")).Status.ToString());
             Assert.Equal(stillSupported, api.EnterSupported);
         }
 
@@ -226,7 +230,7 @@ namespace QuaraTia.Tests
 
             string path = await Updater.DownloadAsync(new UpdateInfo { Url = _site.Url + "files/QuaraTia.exe", Sha256 = hash });
 
-            string expected = Path.Combine(_site.Data, "update", "QuaraTia.new.exe");
+            string expected = Path.Combine(HubConfig.DataDirectory, "update", "QuaraTia.new.exe");
             Assert.Equal(matches ? expected : null, path);
             Assert.Equal(matches, File.Exists(expected));
         }
