@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using Newtonsoft.Json;
+using QuaraTia.Hub;
 
 namespace ZentaNo.Helpers
 {
@@ -80,6 +83,21 @@ namespace ZentaNo.Helpers
         private static AppConfig Load()
         {
             AppConfig config = CreateDefault();
+            // minecraft.json в папке данных лаунчера перекрывает адреса по умолчанию. Отсутствующий
+            // или битый файл оставляет значения по умолчанию.
+            try
+            {
+                string path = Path.Combine(HubConfig.DataDirectory, FileName);
+                if (File.Exists(path))
+                {
+                    AppConfig loaded = JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(path, Encoding.UTF8));
+                    if (loaded != null) config = Merge(config, loaded);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("Не удалось прочитать " + FileName + ": " + ex.Message);
+            }
             // Slashes are added before the hosts are collected. Without this, later code would get
             // the raw defaults with no endpoint hosts merged into the allow list.
             config.Normalize();
