@@ -54,6 +54,8 @@ namespace QuaraTia.Tests
                 "{'siteUrl':'" + Url + "site/','apiUrl':'" + Url + "api/','discordUrl':'ftp://nowhere','helpUrl':'" + Url + "help'," +
                 "'updateUrl':'" + Url + "version.json'}"));
             Environment.SetEnvironmentVariable("QUARATIA_DATA", Data);
+            // Other test classes move QUARATIA_DATA later; HubConfig reads the file here, once.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HubConfig).TypeHandle);
             AppDomain.CurrentDomain.ProcessExit += delegate { _listener.Close(); Directory.Delete(Data, true); };
         }
 
