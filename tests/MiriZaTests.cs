@@ -235,7 +235,7 @@ namespace QuaraTia.Tests
             using (var site = new MiriZaSite(("servers.php", code, body)))
             {
                 // Code 0: nothing listens at the address.
-                var auth = new SiteAuthService(code == 0 ? "http://127.0.0.1:" + MiriZaSite.FreePort() + "/" : site.Url);
+                var auth = new SiteAuthService(code == 0 ? "http://127.0.0.1:" + Loopback.FreePort() + "/" : site.Url);
                 var result = await auth.GetServersAsync(MiriZaTests.Signed);
                 Assert.Equal((status, error, code == 0), (result.Status.ToString(), result.Error, result.NetworkFailure));
             }
@@ -329,7 +329,7 @@ namespace QuaraTia.Tests
         readonly HttpListener _listener = new HttpListener();
         readonly Dictionary<string, Queue<(int Code, string Body)>> _replies = new Dictionary<string, Queue<(int, string)>>();
         public readonly List<Request> Requests = new List<Request>();
-        public readonly string Url = "http://127.0.0.1:" + FreePort() + "/games/api/rust";
+        public readonly string Url = "http://127.0.0.1:" + Loopback.FreePort() + "/games/api/rust";
 
         public MiriZaSite(params (string Endpoint, int Code, string Body)[] replies)
         {
@@ -341,15 +341,6 @@ namespace QuaraTia.Tests
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = Serve();
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         public Dictionary<string, object> Sent(int index) => Json.ParseObject(Requests[index].Body);

@@ -31,7 +31,7 @@ namespace QuaraTia.Tests
         readonly ConcurrentDictionary<string, Tuple<int, byte[]>> _replies = new ConcurrentDictionary<string, Tuple<int, byte[]>>();
         readonly ConcurrentQueue<Request> _requests = new ConcurrentQueue<Request>();
         readonly string _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+        public readonly string Url = "http://127.0.0.1:" + Loopback.FreePort() + "/";
         public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "renvinia-data-" + Guid.NewGuid().ToString("N"));
 
         public RenviNiaSite()
@@ -47,15 +47,6 @@ namespace QuaraTia.Tests
             _listener.Close();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
             if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         /// <summary>Forgets the replies and requests of the previous test and points the module here.</summary>
@@ -150,7 +141,7 @@ namespace QuaraTia.Tests
         public async Task FailedLoginIsRejectedOnlyWhenTheSiteRefuses(bool siteAnswers, string error)
         {
             _site.Reply("auth.php", 401, "{\"success\":false,\"error\":\"Неверный пароль\"}");
-            if (!siteAnswers) ServerConfig.Load().ApiUrl = "http://127.0.0.1:" + RenviNiaSite.FreePort() + "/gtav/";
+            if (!siteAnswers) ServerConfig.Load().ApiUrl = "http://127.0.0.1:" + Loopback.FreePort() + "/gtav/";
 
             GameLoginResult login = await new RenviNia.Game().LoginAsync("ivan", "wrong");
 

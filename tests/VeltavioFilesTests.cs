@@ -22,7 +22,7 @@ namespace QuaraTia.Tests
     public sealed class VeltavioFilesGate : IDisposable
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "veltavio-files-" + Guid.NewGuid().ToString("N"));
-        public readonly int Port = VeltavioGateFixture.FreePort();
+        public readonly int Port = Loopback.FreePort();
         readonly HttpListener _listener = new HttpListener();
         readonly string _previousData = Environment.GetEnvironmentVariable("QUARATIA_DATA");
 

@@ -18,7 +18,7 @@ namespace QuaraTia.Tests
     public sealed class VeltavioGateFixture : IDisposable
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "veltavio-" + Guid.NewGuid().ToString("N"));
-        public readonly int Port = FreePort();
+        public readonly int Port = Loopback.FreePort();
         readonly HttpListener _listener = new HttpListener();
         readonly string _previousData = Environment.GetEnvironmentVariable("QUARATIA_DATA");
         readonly Dictionary<string, KeyValuePair<int, object>> _replies = new Dictionary<string, KeyValuePair<int, object>>();
@@ -69,15 +69,6 @@ namespace QuaraTia.Tests
             }
         }
 
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         public void Dispose()
         {
             _listener.Close();
@@ -121,7 +112,7 @@ namespace QuaraTia.Tests
             Assert.Equal(GameLoginStatus.Rejected, refused.Status);
             Assert.Equal("Аккаунт заблокирован", refused.Error);
 
-            _gate.Configure(new { gate = "http://127.0.0.1:" + VeltavioGateFixture.FreePort() + "/samp/" });
+            _gate.Configure(new { gate = "http://127.0.0.1:" + Loopback.FreePort() + "/samp/" });
             GameLoginResult offline = await game.EnterAsync("hub-token");
             Assert.Equal(GameLoginStatus.Unavailable, offline.Status);
             Assert.StartsWith("Не удалось связаться", offline.Error);
@@ -175,7 +166,7 @@ namespace QuaraTia.Tests
                 Assert.Equal((12, 100, "Roleplay 1.2"), (status.Players, status.MaxPlayers, status.GameMode));
                 Assert.InRange(status.PingMs, 0, 2000);
             }
-            Assert.Null(await ServerStatusService.QueryAsync("127.0.0.1", VeltavioGateFixture.FreePort()));
+            Assert.Null(await ServerStatusService.QueryAsync("127.0.0.1", Loopback.FreePort()));
         }
 
         [Fact]

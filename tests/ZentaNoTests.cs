@@ -45,11 +45,7 @@ namespace QuaraTia.Tests
 
         static ZentaNoSite()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port + "/";
+            BaseUrl = "http://127.0.0.1:" + Loopback.FreePort() + "/";
 
             Directory.CreateDirectory(DataDir);
             File.WriteAllText(Path.Combine(DataDir, AppConfig.FileName), new JObject
