@@ -1450,11 +1450,11 @@ namespace VELTAVIO.Views
             }
             else
             {
-                if (account == null || !account.CanPlay)
+                if (account != null && !account.CanPlay)
                 {
                     return;
                 }
-                nick = account.Nick;
+                nick = account != null ? account.Nick : null;
             }
 
             // In per-server mode no nick is sent and the gateway decides which character the
