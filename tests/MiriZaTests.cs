@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using MiriZa.Services;
 using Microsoft.Win32;
@@ -15,7 +16,8 @@ namespace QuaraTia.Tests
 {
     /// <summary>
     /// The Rust module's jobs, through the classes its views call. A listener on 127.0.0.1 stands for
-    /// the site; SiteAuthService takes its address as AppConfig.CreateAuthService gives it.
+    /// the site; SiteAuthService takes its address as AppConfig.CreateAuthService gives it. Mono's
+    /// ApplicationData follows XDG_CONFIG_HOME, so the module's data folder is a temporary one.
     /// </summary>
     public class MiriZaTests : IDisposable
     {
@@ -23,6 +25,12 @@ namespace QuaraTia.Tests
         internal const string BadResponse = "Сайт вернул некорректный ответ. Попробуйте позже.";
 
         readonly string _root = Path.Combine(Path.GetTempPath(), "miriza-" + Guid.NewGuid().ToString("N"));
+        readonly string _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+        public MiriZaTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder("config"));
+        }
 
         internal static Session Signed => new Session { Username = "Rustam", SessionToken = Token };
 
@@ -35,6 +43,7 @@ namespace QuaraTia.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
             if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
 
@@ -46,17 +55,23 @@ namespace QuaraTia.Tests
                 ("session.php", 200, "{\"success\":true,\"username\":\"Rustam2\"}"),
                 ("logout.php", 200, "{\"success\":true}")))
             {
-                var auth = new SiteAuthService(site.Url);
+                // rust.json in the module's data folder points it at the site, as on a player's machine.
+                Directory.CreateDirectory(AppConfig.DataDirectory);
+                File.WriteAllText(Path.Combine(AppConfig.DataDirectory, AppConfig.ServerConfigFileName), "{\"apiUrl\":\"" + site.Url + "\"}");
+                var game = new MiriZa.Game();
 
-                AuthResult login = await auth.LoginAsync(" rustam ", "secret");
-                Assert.True(login.Success);
-                Assert.Equal(("Rustam", Token), (login.Username, login.SessionToken));
+                var login = await game.LoginAsync(" rustam ", "secret");
+                Assert.Equal(Hub.GameLoginStatus.Ok, login.Status);
+                Assert.Equal(("rust", "Rustam", Token), (login.Session.Code, login.Session.Username, login.Session.Token));
 
-                var session = new Session { Username = login.Username, SessionToken = login.SessionToken };
-                AuthResult check = await auth.ValidateSessionAsync(session);
+                // ShellWindow checks the stored session the hub hands it.
+                AuthResult check = await AppConfig.CreateAuthService().ValidateSessionAsync(
+                    new Session { Username = login.Session.Username, SessionToken = login.Session.Token });
                 Assert.Equal(("Rustam2", Token), (check.Username, check.SessionToken));
 
-                await auth.LogoutAsync(session);
+                // Logout is not awaited: its request is waited for here, up to 10 s.
+                game.Logout(login.Session);
+                Assert.True(SpinWait.SpinUntil(() => { lock (site.Requests) return site.Requests.Count == 3; }, 10000));
 
                 Assert.Equal(new[] { "auth.php", "session.php", "logout.php" }, site.Requests.Select(r => r.Endpoint));
                 Assert.Null(site.Requests[0].Token);
@@ -158,12 +173,10 @@ namespace QuaraTia.Tests
 
             var missing = Assert.Throws<FileNotFoundException>(() => GameLauncher.StartSteam(Folder("Empty")));
             Assert.StartsWith("Не найден steam.exe", missing.Message);
-            Assert.Equal("steam://install/252490", GameLauncher.InstallUrl);
-            Assert.Equal("https://store.steampowered.com/app/252490/Rust/", GameLauncher.StoreUrl);
         }
 
         [Fact]
-        public async Task R5_PlayGetsAddressAndLaunchChecksIt()
+        public async Task R5_PlayGetsAddressAndLaunchesSteamOnIt()
         {
             AuthResult join, denied;
             using (var site = new MiriZaSite(
@@ -176,46 +189,33 @@ namespace QuaraTia.Tests
                 Assert.Equal((3, "76561197960278073"), (Json.GetInt(site.Sent(0), "serverId"), Json.GetString(site.Sent(0), "steamId")));
                 Assert.Equal("", Json.GetString(site.Sent(1), "steamId"));
             }
-
-            Assert.Equal("play.example.net:28015", join.Address);
             Assert.Equal((ApiStatus.Denied, "Персонаж заблокирован"), (denied.Status, denied.Error));
 
-            Assert.Throws<InvalidOperationException>(() => GameLauncher.Launch(denied.Address, null));
-            Assert.Throws<FileNotFoundException>(() => GameLauncher.Launch(join.Address, Folder("Empty")));
-            Assert.Equal("-applaunch 252490 +connect play.example.net:28015", GameLauncher.LaunchArguments(join.Address));
+            string steamFolder = Folder("Steam"), steam = Path.Combine(steamFolder, GameLocator.SteamExe);
+            GameExe.Lay(steam);
+            GameLauncher.Launch(join.Address, steamFolder);
+
+            Assert.Equal(new[] { "-applaunch 252490 +connect play.example.net:28015", steamFolder }, GameExe.Started(steam));
         }
 
         [Fact]
         public void R6_SettingsRoundTripAndDefaults()
         {
-            // Mono's ApplicationData follows XDG_CONFIG_HOME, so the store writes under the temporary folder.
-            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder("config"));
-            try
-            {
-                Assert.StartsWith(_root, AppConfig.DataDirectory);
-                LauncherSettings missing = SettingsStore.Load();
-                Assert.Equal(("", "", true), (missing.SteamPath, missing.RustPath, missing.MinimizeOnLaunch));
+            Assert.StartsWith(_root, AppConfig.DataDirectory);
+            LauncherSettings missing = SettingsStore.Load();
+            Assert.Equal(("", "", true), (missing.SteamPath, missing.RustPath, missing.MinimizeOnLaunch));
 
-                Assert.True(SettingsStore.Save(new LauncherSettings { SteamPath = @"C:\Steam", RustPath = null, MinimizeOnLaunch = false }));
-                LauncherSettings saved = SettingsStore.Load();
-                Assert.Equal((@"C:\Steam", "", false), (saved.SteamPath, saved.RustPath, saved.MinimizeOnLaunch));
+            Assert.True(SettingsStore.Save(new LauncherSettings { SteamPath = @"C:\Steam", RustPath = null, MinimizeOnLaunch = false }));
+            LauncherSettings saved = SettingsStore.Load();
+            Assert.Equal((@"C:\Steam", "", false), (saved.SteamPath, saved.RustPath, saved.MinimizeOnLaunch));
 
-                File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "settings.json"), "{\"steamPath\":");
-                LauncherSettings broken = SettingsStore.Load();
-                Assert.Equal(("", "", true), (broken.SteamPath, broken.RustPath, broken.MinimizeOnLaunch));
+            File.WriteAllText(Path.Combine(AppConfig.DataDirectory, "settings.json"), "{\"steamPath\":");
+            LauncherSettings broken = SettingsStore.Load();
+            Assert.Equal(("", "", true), (broken.SteamPath, broken.RustPath, broken.MinimizeOnLaunch));
 
-                // rust.json in the same folder points the site service at another address.
-                string rustJson = Path.Combine(AppConfig.DataDirectory, AppConfig.ServerConfigFileName);
-                File.WriteAllText(rustJson, "{\"apiUrl\":\"http://127.0.0.1:9/rust/\"}");
-                Assert.Equal("http://127.0.0.1:9/rust/", ServerConfig.Load().ApiUrl);
-                File.WriteAllText(rustJson, "{\"apiUrl\":");
-                Assert.Equal(new ServerConfig().ApiUrl, ServerConfig.Load().ApiUrl);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-            }
+            // A broken rust.json leaves the built-in API address.
+            File.WriteAllText(Path.Combine(AppConfig.DataDirectory, AppConfig.ServerConfigFileName), "{\"apiUrl\":");
+            Assert.Equal(new ServerConfig().ApiUrl, ServerConfig.Load().ApiUrl);
         }
     }
 

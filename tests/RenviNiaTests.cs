@@ -291,16 +291,18 @@ namespace QuaraTia.Tests
         public async Task PlayConnectsFivemToTheSiteAddressWithTheGameFolderInItsIni()
         {
             _site.Reply("play.php", 200, "{\"success\":true,\"address\":\" gta.example.net:30120 \"}");
-            string ini = Path.Combine(_temp, "FiveM.app", "CitizenFX.ini");
+            string fivemFolder = Path.Combine(_temp, "FiveM"), gtaFolder = Lay(Path.Combine(_temp, "GTA V"), "GTA5.exe");
+            string fivem = Path.Combine(fivemFolder, GameLocator.FivemExe), ini = Path.Combine(fivemFolder, "FiveM.app", "CitizenFX.ini");
+            GameExe.Lay(fivem);
             Directory.CreateDirectory(Path.GetDirectoryName(ini));
             File.WriteAllText(ini, "[Game]\r\nIVPath=C:\\Old\r\nUpdateChannel=production");
 
             AuthResult join = await AppConfig.CreateAuthService().PrepareJoinAsync(new Session { Username = "Ivan", SessionToken = "t" }, 3);
-            GameLauncher.WriteGtaPath(_temp, @"D:\Games\GTA V");
+            GameLauncher.Launch(join.Address, fivemFolder, gtaFolder);
 
             Assert.Equal("{\"serverId\":3}", _site.Last("play.php").Body);
-            Assert.Equal("+connect gta.example.net:30120", GameLauncher.LaunchArguments(join.Address));
-            Assert.Equal("[Game]\r\nIVPath=D:\\Games\\GTA V\r\nUpdateChannel=production", File.ReadAllText(ini));
+            Assert.Equal(new[] { "+connect gta.example.net:30120", fivemFolder }, GameExe.Started(fivem));
+            Assert.Equal("[Game]\r\nIVPath=" + gtaFolder + "\r\nUpdateChannel=production", File.ReadAllText(ini));
         }
 
         [Theory]

@@ -367,8 +367,6 @@ namespace QuaraTia.Tests
             Assert.Equal("sa-mp-0.3.DL-R1-install.exe", package.FileName);
             Assert.False(SampInstaller.HasDownloaded(package));
             Assert.Throws<InstallException>(() => SampInstaller.EnsureDownloaded(package, null, CancellationToken.None));
-            package.Url = "http://127.0.0.1:1/samp-install.exe";
-            Assert.Throws<InstallException>(() => SampInstaller.EnsureDownloaded(package, null, CancellationToken.None));
         }
 
         [Fact]

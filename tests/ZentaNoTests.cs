@@ -266,8 +266,8 @@ namespace QuaraTia.Tests
             Assert.Equal(new[] { "alpha", "beta" }, mods);
             Assert.Empty(failed);
             Assert.Equal(new[] { "alpha.jar", "beta.jar" }, Directory.GetFiles(PathHelper.ModsPath).Select(Path.GetFileName).OrderBy(n => n));
-            // The mods mirror answers 404, so each mod comes from the files site instead.
-            Assert.Contains("GET /mirror/tech/mods/alpha.jar", ZentaNoSite.Requests);
+            // Only the files site serves the mods (the mirror answers 404), whichever address is tried first.
+            Assert.Equal(new[] { 1, 2 }, new[] { "alpha.jar", "beta.jar" }.Select(n => (int)File.ReadAllBytes(Path.Combine(PathHelper.ModsPath, n)).Single()));
             Assert.Equal("-Djava.library.path=natives -Xmx3072M -Xms1024M -cp minecraft.jar net.minecraft.client.main.Main"
                 + " --username steve --gameDir " + PathHelper.ClientPath + " --uuid " + ZentaNoSite.Uuid
                 + " --accessToken tok-steve --width 1280 --height 720 --server 127.0.0.1", line);
