@@ -266,6 +266,7 @@ namespace QuaraTia.Tests
         [InlineData("Новости", UiLang.Ar, "الأخبار")]
         [InlineData("Страница 2 из 3  ·  новостей: 7", UiLang.En, "Page 2 of 3  ·  news: 7")]
         [InlineData("Все игры  ·  Minecraft", UiLang.En, "All games  ·  Minecraft")]
+        [InlineData("ВЫЖИВАНИЕ · МОДЫ", UiLang.En, "SURVIVAL · MODS")]
         [InlineData("Неизвестная строка", UiLang.En, "Неизвестная строка")]
         public void TranslatesHubTextsAndLeavesUnknownAsIs(string russian, int lang, string shown)
         {
