@@ -384,6 +384,7 @@ namespace QuaraTia.Tests
         [InlineData("-XX:OnError=calc.exe")]
         [InlineData("-XX:OnOutOfMemoryError=calc.exe")]
         [InlineData("@args.txt")]
+        [InlineData("client/-javaagent:evil.jar")]
         [InlineData("-Dline=a\nb")]
         public void LaunchArgumentsDropForbiddenJvmFlags(string flag)
         {

@@ -83,9 +83,11 @@ internal static class Program
                 "calraro-uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
             File.Copy(running, temp, false);
             // The extra argument tells Main in the copy not to restart again.
+            // The copy starts in the temp folder, so the install folder is not kept in use.
             Process.Start(new ProcessStartInfo(temp, "--uninstall --uninstall-temp")
             {
-                UseShellExecute = false
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetTempPath()
             });
             return true;
         }

@@ -305,7 +305,7 @@ namespace QuaraTia
                 {
                     var game = FindInCatalog(code);
                     if (game == null) continue;
-                    var result = await game.LoginAsync(login, password);
+                    var result = await SafeLogin(game, login, password);
                     // A wrong password in one game ends the login. An unavailable game moves on to
                     // the next one.
                     if (result.Status == GameLoginStatus.Rejected) return result.Error;
@@ -423,17 +423,18 @@ namespace QuaraTia
 
         internal async Task<GameLoginResult> LoginToGameAsync(GameDescriptor game, string password)
         {
-            if (_session == null)
+            var session = _session;
+            if (session == null)
                 return GameLoginResult.Rejected("Войдите в аккаунт заново.");
-            var result = await SafeLogin(game, _session.Username, password);
-            // За время входа могли выйти из аккаунта
-            if (_session == null)
+            var result = await SafeLogin(game, session.Username, password);
+            // За время входа могли выйти из аккаунта или войти в другой
+            if (_session != session)
                 return GameLoginResult.Rejected("Войдите в аккаунт заново.");
             if (result.Status == GameLoginStatus.Ok)
             {
-                _session.Games[game.Code] = result.Session;
+                session.Games[game.Code] = result.Session;
                 _gameErrors.Remove(game.Code);
-                HubSessionStore.Save(_session);
+                HubSessionStore.Save(session);
                 if (_home != null) _home.RefreshLocks();
                 if (_settings != null) _settings.Rebuild();
             }

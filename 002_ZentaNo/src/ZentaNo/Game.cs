@@ -29,10 +29,12 @@ namespace ZentaNo
             GameSetup.Prepare();
             try
             {
-                var api = BackendFactory.Current as ApiBackend;
+                var backend = BackendFactory.Current;
+                // Only the live API backend holds a session token. Other backends store none.
+                var api = backend as ApiBackend;
                 // A null login becomes empty and surrounding spaces are trimmed. The password is
                 // passed unchanged.
-                var authResult = await api.AuthenticateAsync((login ?? "").Trim(), password, CancellationToken.None);
+                var authResult = await backend.AuthenticateAsync((login ?? "").Trim(), password, CancellationToken.None);
                 if (!authResult.Success)
                     return GameLoginResult.Rejected(authResult.ErrorMessage);
 
@@ -50,7 +52,7 @@ namespace ZentaNo
                 {
                     Code = Code,
                     Username = user.Username,
-                    Token = api.SessionToken,
+                    Token = api?.SessionToken,
                     Extra =
                     {
                         { "uuid", user.Uuid ?? "" },

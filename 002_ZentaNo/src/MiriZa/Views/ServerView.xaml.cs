@@ -856,6 +856,12 @@ namespace MiriZa.Views
             }
 
             this._location = location;
+            // Steam may have switched accounts since the last check; UpdateHint then explains it.
+            if (this.SteamMismatch)
+            {
+                this.SetLaunching(false);
+                return;
+            }
             this.SetHint("Проверяем аккаунт…", "Получаем пропуск на сервер");
 
             var session = this._shell.CurrentSession;

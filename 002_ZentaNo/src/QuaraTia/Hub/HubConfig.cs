@@ -309,7 +309,7 @@ namespace QuaraTia.Hub
                     games.Add(new Dictionary<string, object>
                     {
                         { "code", game.Code },
-                        { "username", game.Username ?? "" },
+                        { "username", game.Username },
                         { "token", game.Token ?? "" },
                         { "extra", extra }
                     });

@@ -201,7 +201,8 @@ namespace QuaraTia.Hub
             if (d is Visual || d is Visual3D)
                 for (int i = VisualTreeHelper.GetChildrenCount(d), c = 0; c < i; c++)
                     Walk(VisualTreeHelper.GetChild(d, c), seen);
-            foreach (object o in LogicalTreeHelper.GetChildren(d))
+            // Copied first: translating a Run changes the text container that is enumerated.
+            foreach (object o in LogicalTreeHelper.GetChildren(d).Cast<object>().ToList())
             {
                 var child = o as DependencyObject;
                 if (child != null) Walk(child, seen);

@@ -92,6 +92,8 @@ namespace VELTAVIO.Controls
                     }
                 }
             }
+            // A newer Update ran during the cover load; the icon is now its to set.
+            if (server != Server) return;
             if (_iconUrl != server.IconUrl)
             {
                 var url = _iconUrl = server.IconUrl;

@@ -77,7 +77,8 @@ namespace ZentaNo.Controls
             bool result = await _messageCompletion.Task;
 
             await Animate.ScaleOutAsync(MessageCard, 120);
-            MessageLayer.Visibility = Visibility.Collapsed;
+            // A dialog opened meanwhile shows on the same layer, so it stays up.
+            if (_messageCompletion == null) MessageLayer.Visibility = Visibility.Collapsed;
             await UpdateScrimAsync();
             return result;
         }
@@ -192,7 +193,8 @@ namespace ZentaNo.Controls
 
             _progressVisible = false;
             await Animate.ScaleOutAsync(ProgressLayer, 120);
-            ProgressLayer.Visibility = Visibility.Collapsed;
+            // A progress card shown meanwhile uses the same layer, so it stays up.
+            if (!_progressVisible) ProgressLayer.Visibility = Visibility.Collapsed;
             await UpdateScrimAsync();
         }
 

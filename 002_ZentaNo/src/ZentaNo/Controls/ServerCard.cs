@@ -49,6 +49,7 @@ namespace ZentaNo.Controls
             InitializeComponent();
 
             DataContextChanged += OnDataContextChanged;
+            Loaded += OnLoaded;
             Unloaded += OnUnloaded;
 
             MouseEnter += (s, e) => SetHover(true);
@@ -133,6 +134,15 @@ namespace ZentaNo.Controls
 
             string trimmed = name.Trim();
             return trimmed.Substring(0, 1).ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// A card loaded again with the same data context gets no DataContextChanged, so the model
+        /// Unloaded let go is hooked again here.
+        /// </summary>
+        void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (_server == null) OnDataContextChanged(this, new DependencyPropertyChangedEventArgs(DataContextProperty, null, DataContext));
         }
 
         /// <summary>

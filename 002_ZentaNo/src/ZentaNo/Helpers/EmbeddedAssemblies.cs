@@ -53,9 +53,8 @@ namespace ZentaNo.Helpers
                         read += chunk;
                     }
 
-                    Assembly loaded = Assembly.Load(bytes);
-                    Loaded[name] = loaded;
-                    return loaded;
+                    // Two threads may both load it; the first one cached is the one every caller gets.
+                    return Loaded.GetOrAdd(name, Assembly.Load(bytes));
                 }
             }
             catch (Exception)

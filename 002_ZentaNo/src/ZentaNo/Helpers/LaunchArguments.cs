@@ -124,13 +124,15 @@ namespace ZentaNo.Helpers
             {
                 // Prefixes match case-insensitively, so "-JavaAgent:x" is rejected. A leading "@"
                 // rejects JVM argument files.
-                if (IsForbidden(token))
+                string rebased = RebaseToClientDirectory(token);
+                // The rebased token is checked too, so "client/-javaagent:x" cannot become
+                // "-javaagent:x" after the check.
+                if (IsForbidden(token) || IsForbidden(rebased))
                 {
                     Logger.Warn("Аргумент запуска отклонён как небезопасный: " + token);
                     continue;
                 }
-                // Rebasing runs only on tokens that passed the check.
-                target.Add(RebaseToClientDirectory(token));
+                target.Add(rebased);
             }
         }
 

@@ -74,11 +74,11 @@ namespace ZentaNo.Services
                     // maps to Down only when the caller itself didn't cancel.
                     return Status.Down;
                 }
-                catch (SocketException)
+                catch (SocketException) when (!cancellationToken.IsCancellationRequested)
                 {
                     return Status.Down;
                 }
-                catch (IOException)
+                catch (IOException) when (!cancellationToken.IsCancellationRequested)
                 {
                     return Status.Down;
                 }

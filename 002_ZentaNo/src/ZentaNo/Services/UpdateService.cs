@@ -28,7 +28,9 @@ namespace ZentaNo.Services
             {
                 string url = UrlGuard.BuildUrl(AppConfig.Current.UpdateBaseUrl, "version.txt");
                 if (url == null) return null;
-                UpdateInfo info = Parse(await Http.Client.GetStringAsync(url).ConfigureAwait(false));
+                UpdateInfo info;
+                using (var response = await Http.Client.GetAsync(url, cancellationToken).ConfigureAwait(false))
+                    info = Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().ConfigureAwait(false));
                 if (info == null) return null;
                 // An equal version is not an update. Only a strictly greater one passes.
                 if (info.Version <= AppInfo.Version)
@@ -151,10 +153,11 @@ namespace ZentaNo.Services
             script.AppendLine(")");
             script.AppendLine();
             script.AppendLine("xcopy /E /I /Y \"" + extractPath + "\\*\" \"" + destination + "\" >nul");
-            // After a failed copy the script pauses, then still cleans up and starts the app.
+            // After a failed copy the script waits a few seconds, then still cleans up and starts
+            // the app. It runs hidden, so nobody could answer a pause.
             script.AppendLine("if errorlevel 1 (");
             script.AppendLine("  echo Не удалось скопировать файлы обновления.");
-            script.AppendLine("  pause");
+            script.AppendLine("  timeout /t 5 /nobreak >nul");
             script.AppendLine(")");
             script.AppendLine();
             script.AppendLine("del /Q \"" + zipPath + "\" >nul 2>&1");

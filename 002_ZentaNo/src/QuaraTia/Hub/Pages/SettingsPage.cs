@@ -161,10 +161,9 @@ namespace QuaraTia.Hub.Pages
         {
             try
             {
-                var folder = System.IO.Path.GetDirectoryName(HubConfig.DataDirectory);
+                var folder = HubConfig.DataDirectory;
                 // Creates the folder if it is absent so the shell has something to open. Any
-                // failure, including a null parent path, ends in the error dialog showing the full
-                // data path.
+                // failure ends in the error dialog showing the full data path.
                 System.IO.Directory.CreateDirectory(folder);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(folder) { UseShellExecute = true });
             }

@@ -261,11 +261,10 @@ namespace ZentaNo.Services.Backend
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // HttpClient reports a timeout as TaskCanceledException, which derives from
-                // OperationCanceledException. Timeouts therefore also leave here as cancellation,
-                // not as an outage.
+                // HttpClient reports a timeout as TaskCanceledException too. With the caller's
+                // token not cancelled, it falls to the last catch as an outage.
                 throw;
             }
             catch (BackendUnavailableException)
