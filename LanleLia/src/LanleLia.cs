@@ -82,15 +82,15 @@ internal static partial class Installer
 
             // Sind auf dem Laufwerk des Standardordners weniger als 40 GB frei, wird das
             // fest eingebaute Laufwerk mit dem meisten freien Platz gesucht.
-            long freeNeeded = FreeBytes(defaultFolder);
+            long bestFree = FreeBytes(defaultFolder);
             // 42949672960 bytes is 40 * 1024^3, that is 40 GB. If FreeBytes fails it returns -1,
             // which always falls through to the drive search.
-            if (freeNeeded >= 42949672960L)
+            if (bestFree >= 42949672960L)
             {
                 return defaultFolder;
             }
 
-            // freeNeeded now holds the free space of the current best choice. Each later drive
+            // bestFree now holds the free space of the current best choice. Each later drive
             // must beat it, so the loop ends on the drive with the most free space.
             string best = defaultFolder;
             try
@@ -98,7 +98,7 @@ internal static partial class Installer
                 foreach (DriveInfo d in DriveInfo.GetDrives())
                 {
                     if (d.DriveType != DriveType.Fixed || !d.IsReady
-                        || d.AvailableFreeSpace <= freeNeeded)
+                        || d.AvailableFreeSpace <= bestFree)
                     {
                         continue;
                     }
@@ -107,7 +107,7 @@ internal static partial class Installer
                     // folder already filled with other files is skipped.
                     if (CheckFolder(candidate, out _) != null)
                     {
-                        freeNeeded = d.AvailableFreeSpace;
+                        bestFree = d.AvailableFreeSpace;
                         best = candidate;
                     }
                 }
@@ -661,7 +661,7 @@ internal static partial class Installer
             key.SetValue("Publisher", "ООО «TALRINIA»");
             key.SetValue("DisplayIcon", exe);
             key.SetValue("InstallLocation", folder);
-            key.SetValue("UninstallString", "\"" + Path.Combine(folder, UninstallExe) + "\" --uninstall");
+            key.SetValue("UninstallString", "\"" + Path.Combine(folder, UninstallExe) + "\" " + Program.UninstallArg);
             key.SetValue("URLInfoAbout", "https://launcher.example/games/");
             key.SetValue("NoModify", 1, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 1, RegistryValueKind.DWord);

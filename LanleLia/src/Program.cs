@@ -84,7 +84,7 @@ internal static class Program
             File.Copy(running, temp, false);
             // The extra argument tells Main in the copy not to restart again.
             // The copy starts in the temp folder, so the install folder is not kept in use.
-            Process.Start(new ProcessStartInfo(temp, "--uninstall --uninstall-temp")
+            Process.Start(new ProcessStartInfo(temp, UninstallArg + " " + UninstallTempArg)
             {
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetTempPath()
