@@ -80,9 +80,9 @@ namespace QuaraTia
             RequisitesText.Text = "ИНН 0000000000  |  ОГРН 0000000000000";
             CopyrightText.Text = "© 2026 Нордвей Решения. Все права защищены.";
             Backdrop.Scrim = (Brush)FindResource("BackdropScrimBrush");
-            Backdrop.Show("hub", GameArt.HubBackground(), false);
+            Backdrop.Show(GameArt.HubKey, GameArt.HubBackground(), false);
 
-            _gamesTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
+            _gamesTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(HubConfig.GamesRefreshSeconds) };
             _gamesTimer.Tick += (s, e) => RefreshGamesAsync();
 
             // Картинки с сайта приходят позже, чем собирается экран: перелистываем
@@ -1026,13 +1026,13 @@ namespace QuaraTia
             if (_screen == Screen.Home && _home != null && _home.FocusedGame != null)
                 ShowHomeBackdrop(_home.FocusedGame);
             else
-                Backdrop.Show("hub", GameArt.HubBackground(), animate);
+                Backdrop.Show(GameArt.HubKey, GameArt.HubBackground(), animate);
         }
 
         internal void ShowHomeBackdrop(GameDescriptor game)
         {
             if (_screen != Screen.Home) return;
-            if (game == null) Backdrop.Show("hub", GameArt.HubBackground(), true);
+            if (game == null) Backdrop.Show(GameArt.HubKey, GameArt.HubBackground(), true);
             else Backdrop.Show("blur:" + game.Code, GameArt.Blur(game), true);
         }
 

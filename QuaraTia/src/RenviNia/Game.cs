@@ -13,7 +13,7 @@ namespace RenviNia
         /// <summary>
         /// Also stamped into every GameSession this descriptor creates.
         /// </summary>
-        public override string Code { get { return "gtav"; } }
+        public override string Code { get { return ShellWindow.GameCode; } }
         public override string Title { get { return "GTA V"; } }
         public override string Tagline { get { return "Role Play · FiveM"; } }
         public override string Description { get { return "Ролевые серверы Лос-Сантоса: фракции, работы, дома, транспорт и бизнесы. Клиент FiveM лаунчер ставит сам."; } }

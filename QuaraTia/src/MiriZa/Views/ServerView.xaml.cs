@@ -95,7 +95,7 @@ namespace MiriZa.Views
 
             this.ApplyAccount();
 
-            this._statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+            this._statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(AppConfig.StatusPollSeconds) };
             // PollStatusAsync is async void and is not awaited, so the status request runs
             // alongside the requirements check. The busy flags make a tick that overlaps a pending
             // request do nothing.

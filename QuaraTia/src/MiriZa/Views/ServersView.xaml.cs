@@ -25,7 +25,7 @@ namespace MiriZa.Views
 
             // Statuses are polled every 10 s, only while the view is loaded, because Unloaded
             // stops the timer.
-            _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+            _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(AppConfig.StatusPollSeconds) };
             _statusTimer.Tick += (s, e) => PollStatuses();
             Loaded += OnLoaded;
             Unloaded += (s, e) => _statusTimer.Stop();

@@ -115,7 +115,7 @@ namespace ZentaNo.Views
 
             // Clamped to 1024–16384 MB, falling back to the default. The returned number drives
             // the slider.
-            int value = ValidationHelper.NormalizeNumericBox(MemoryBox, 1024, 16384,
+            int value = ValidationHelper.NormalizeNumericBox(MemoryBox, UserSettings.MinMemory, UserSettings.MaxMemory,
                 UserSettings.Default.Memory);
 
             _suppressSync = true;
@@ -133,9 +133,9 @@ namespace ZentaNo.Views
             // Width is limited to 800–3840 and height to 480–2160, each falling back to its
             // default.
             if (box == WidthBox)
-                ValidationHelper.NormalizeNumericBox(box, 800, 3840, UserSettings.Default.Width);
+                ValidationHelper.NormalizeNumericBox(box, UserSettings.MinWidth, UserSettings.MaxWidth, UserSettings.Default.Width);
             else
-                ValidationHelper.NormalizeNumericBox(box, 480, 2160, UserSettings.Default.Height);
+                ValidationHelper.NormalizeNumericBox(box, UserSettings.MinHeight, UserSettings.MaxHeight, UserSettings.Default.Height);
         }
 
         private void UpdateMemoryLabels()
@@ -194,9 +194,9 @@ namespace ZentaNo.Views
 
             // Normalized again here so preset text and unfocused edits pass through the same
             // bounds before saving.
-            int width = ValidationHelper.NormalizeNumericBox(WidthBox, 800, 3840, UserSettings.Default.Width);
-            int height = ValidationHelper.NormalizeNumericBox(HeightBox, 480, 2160, UserSettings.Default.Height);
-            int memory = ValidationHelper.NormalizeNumericBox(MemoryBox, 1024, 16384, UserSettings.Default.Memory);
+            int width = ValidationHelper.NormalizeNumericBox(WidthBox, UserSettings.MinWidth, UserSettings.MaxWidth, UserSettings.Default.Width);
+            int height = ValidationHelper.NormalizeNumericBox(HeightBox, UserSettings.MinHeight, UserSettings.MaxHeight, UserSettings.Default.Height);
+            int memory = ValidationHelper.NormalizeNumericBox(MemoryBox, UserSettings.MinMemory, UserSettings.MaxMemory, UserSettings.Default.Memory);
 
             var settings = new UserSettings { Width = width, Height = height, Memory = memory };
 

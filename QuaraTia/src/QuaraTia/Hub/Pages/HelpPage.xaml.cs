@@ -70,7 +70,7 @@ namespace QuaraTia.Hub.Pages
 
         private void OnRulesClick(object sender, RoutedEventArgs e) { _hub.OpenUrl(HubConfig.RulesUrl); }
 
-        private void OnVkClick(object sender, RoutedEventArgs e) { _hub.OpenUrl("https://vk.com/calraro"); }
+        private void OnVkClick(object sender, RoutedEventArgs e) { _hub.OpenUrl(HubConfig.VkUrl); }
 
         private void OnDiscordClick(object sender, RoutedEventArgs e) { _hub.OpenUrl(HubConfig.DiscordUrl); }
 
