@@ -152,10 +152,10 @@ namespace QuaraTia.Hub
             while (i < j && char.IsWhiteSpace(text[i])) i++;
             while (j > i && char.IsWhiteSpace(text[j - 1])) j--;
             string core = text.Substring(i, j - i);
-            string[] en;
-            if (_exact.TryGetValue(core, out en)) return text.Substring(0, i) + en[lang] + text.Substring(j);
+            string[] texts;
+            if (_exact.TryGetValue(core, out texts)) return text.Substring(0, i) + texts[lang] + text.Substring(j);
             // All-capitals text finds its entry by the upper-case key and keeps its capitals.
-            if (core.Length > 1 && core == core.ToUpperInvariant() && _upper.TryGetValue(core, out en)) return text.Substring(0, i) + en[lang].ToUpperInvariant() + text.Substring(j);
+            if (core.Length > 1 && core == core.ToUpperInvariant() && _upper.TryGetValue(core, out texts)) return text.Substring(0, i) + texts[lang].ToUpperInvariant() + text.Substring(j);
             // A template: Russian captures are translated on their own, then put into the target text
             // by order ({n}, {s}) or by number ({1}…{9}).
             foreach (var kv in _patterns)
@@ -171,9 +171,9 @@ namespace QuaraTia.Hub
                     groups.Add(r ?? g);
                 }
                 // Target text for the chosen language, with its holes still in it.
-                string outRu = kv.Value[lang];
+                string template = kv.Value[lang];
                 int seq = 0;
-                string outEn = OutHole.Replace(outRu, mm =>
+                string filled = OutHole.Replace(template, mm =>
                 {
                     string d = mm.Groups[1].Value;
                     // {1}…{9} pick a capture by its 1-based number. {n} and {s} take the next
@@ -184,7 +184,7 @@ namespace QuaraTia.Hub
                 });
                 // The first matching template wins, and the list is sorted with the most literal
                 // text first.
-                return text.Substring(0, i) + outEn + text.Substring(j);
+                return text.Substring(0, i) + filled + text.Substring(j);
             }
             // The span from the first to the last Cyrillic letter, widened by opening quotes and
             // trailing punctuation, is tried together with the text before it, with the text after it,

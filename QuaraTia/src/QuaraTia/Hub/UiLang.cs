@@ -199,8 +199,8 @@ namespace QuaraTia.Hub
             }
             // Визуальные потомки - только через VisualTreeHelper, логическое дерево их не отдаёт.
             if (d is Visual || d is Visual3D)
-                for (int i = VisualTreeHelper.GetChildrenCount(d), c = 0; c < i; c++)
-                    Walk(VisualTreeHelper.GetChild(d, c), seen);
+                for (int count = VisualTreeHelper.GetChildrenCount(d), i = 0; i < count; i++)
+                    Walk(VisualTreeHelper.GetChild(d, i), seen);
             // Copied first: translating a Run changes the text container that is enumerated.
             foreach (object o in LogicalTreeHelper.GetChildren(d).Cast<object>().ToList())
             {
@@ -315,16 +315,16 @@ namespace QuaraTia.Hub
         private static void Numbers(TextBlock tb, string s)
         {
             object held;
-            bool fixed_ = Ltr.TryGetValue(tb, out held);
+            bool marked = Ltr.TryGetValue(tb, out held);
             if (_lang == Ar && Counter.IsMatch(s))
             {
                 // The mark lets a later non-counter string or a different language clear the local
                 // value.
-                if (!fixed_) Ltr.Add(tb, null);
+                if (!marked) Ltr.Add(tb, null);
                 if (tb.FlowDirection != System.Windows.FlowDirection.LeftToRight)
                     tb.FlowDirection = System.Windows.FlowDirection.LeftToRight;
             }
-            else if (fixed_)
+            else if (marked)
             {
                 Ltr.Remove(tb);
                 // Clearing restores the direction inherited from the window.

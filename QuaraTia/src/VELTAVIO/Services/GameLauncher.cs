@@ -31,10 +31,10 @@ namespace VELTAVIO.Services
             var libraries = new List<string>();
             // samp.dll is always first. cef.asi is added only if it exists.
             libraries.Add(Path.Combine(gameFolder, GameLocator.SampDll));
-            string fix = Path.Combine(gameFolder, GameLocator.CefAsi);
-            if (File.Exists(fix))
+            string cefAsi = Path.Combine(gameFolder, GameLocator.CefAsi);
+            if (File.Exists(cefAsi))
             {
-                libraries.Add(fix);
+                libraries.Add(cefAsi);
             }
             return libraries;
         }
