@@ -45,8 +45,7 @@ namespace MiriZa.Services
 		{
 			get
 			{
-				Version v = Assembly.GetExecutingAssembly().GetName().Version;
-				return v.ToString(3);
+				return Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
 			}
 		}
 
@@ -59,8 +58,7 @@ namespace MiriZa.Services
 			if (UseTestAuth)
 				return new TestAuthService();
 
-			ServerConfig config = ServerConfig.Load();
-			return new SiteAuthService(config.ApiUrl);
+			return new SiteAuthService(ServerConfig.Load().ApiUrl);
 		}
 	}
 }

@@ -68,9 +68,7 @@ namespace MiriZa.Services
 
 			try
 			{
-				System.Web.Script.Serialization.JavaScriptSerializer serializer =
-					new System.Web.Script.Serialization.JavaScriptSerializer();
-				return serializer.DeserializeObject(text) as Dictionary<string, object>;
+				return new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
 			}
 			catch (Exception)
 			{

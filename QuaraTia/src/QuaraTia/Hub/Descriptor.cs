@@ -449,8 +449,7 @@ namespace QuaraTia.Hub
             string username = Json.GetString(response.Json, "username");
             reply.Username = string.IsNullOrWhiteSpace(username) ? null : username.Trim();
 
-            string avatar = Json.GetString(response.Json, "avatar");
-            reply.AvatarUrl = ImageLink(avatar);
+            reply.AvatarUrl = ImageLink(Json.GetString(response.Json, "avatar"));
 
             string lang = (Json.GetString(response.Json, "lang") ?? "").Trim().ToLowerInvariant();
             reply.Lang = lang.Length == 0 ? null : lang;

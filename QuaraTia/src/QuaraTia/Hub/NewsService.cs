@@ -83,12 +83,11 @@ namespace QuaraTia.Hub
                     DateTime date;
                     // A missing or unreadable date leaves Date null and keeps the item.
                     bool hasDate = DateTime.TryParse(Json.GetString(item, "date"), CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
-                    var serverName = (Json.GetString(item, "serverName") ?? "").Trim();
                     list.Add(new HubNews
                     {
                         GameCode = game.Code,
                         GameName = game.Title,
-                        ServerName = serverName,
+                        ServerName = (Json.GetString(item, "serverName") ?? "").Trim(),
                         Title = title,
                         Text = (Json.GetString(item, "text") ?? "").Trim(),
                         Date = hasDate ? date : (DateTime?)null

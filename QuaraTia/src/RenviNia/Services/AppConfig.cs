@@ -27,8 +27,7 @@ namespace RenviNia.Services
         {
             get
             {
-                Version v = Assembly.GetExecutingAssembly().GetName().Version;
-                return v.ToString(3);
+                return Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
             }
         }
 
@@ -42,8 +41,7 @@ namespace RenviNia.Services
                 return new TestAuthService();
             }
 
-            ServerConfig config = ServerConfig.Load();
-            return new SiteAuthService(config.ApiUrl);
+            return new SiteAuthService(ServerConfig.Load().ApiUrl);
         }
     }
 }

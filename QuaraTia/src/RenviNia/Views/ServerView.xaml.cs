@@ -343,8 +343,7 @@ namespace RenviNia.Views
             LauncherSettings settings = SettingsStore.Load();
             // Locate runs on the thread pool so probing the file system does not block the UI.
             // Settings are loaded on the UI thread first.
-            GameLocation location = await System.Threading.Tasks.Task.Run(() => GameLocator.Locate(settings));
-            _location = location;
+            _location = await System.Threading.Tasks.Task.Run(() => GameLocator.Locate(settings));
 
             ApplyRequirement(GtaIcon, GtaStatusText, _location.GtaPath,
                 "Найдена: ", "Не найдена — укажите папку, в которой лежит GTA5.exe (версия Legacy)");

@@ -105,8 +105,7 @@ namespace VELTAVIO.Views
             SubtitleText.Text = "Загружаем список…";
 
             GateInfo info = await _shell.Gate.GetInfoAsync();
-            List<GameServer> servers = ServerList.Resolve(info, _shell.Server);
-            ApplyServers(servers);
+            ApplyServers(ServerList.Resolve(info, _shell.Server));
             // Forced because the user explicitly asked to reload.
             _shell.RefreshAccountsAsync(true);
 

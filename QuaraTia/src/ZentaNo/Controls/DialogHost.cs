@@ -216,7 +216,7 @@ namespace ZentaNo.Controls
                     return TryFindResource("IconSuccess") as Geometry;
                 case DialogKind.Warning:
                 case DialogKind.Error:
-                    return TryFindResource(kind == DialogKind.Error ? "IconWarning" : "IconWarning") as Geometry;
+                    return TryFindResource("IconWarning") as Geometry;
                 default:
                     return TryFindResource("IconInfo") as Geometry;
             }

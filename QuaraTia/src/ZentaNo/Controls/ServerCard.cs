@@ -132,8 +132,7 @@ namespace ZentaNo.Controls
         {
             if (string.IsNullOrWhiteSpace(name)) return "?";
 
-            string trimmed = name.Trim();
-            return trimmed.Substring(0, 1).ToUpperInvariant();
+            return name.Trim().Substring(0, 1).ToUpperInvariant();
         }
 
         /// <summary>

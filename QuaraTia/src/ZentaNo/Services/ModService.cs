@@ -45,7 +45,6 @@ namespace ZentaNo.Services
                 List<Task> tasks = new List<Task>(total);
                 foreach (string mod in mods)
                 {
-                    string current = mod;
                     tasks.Add(Task.Run(async () =>
                     {
                         // If cancelled while waiting, WaitAsync throws before the try, so no slot
@@ -53,9 +52,9 @@ namespace ZentaNo.Services
                         await throttle.WaitAsync(cancellationToken).ConfigureAwait(false);
                         try
                         {
-                            bool ok = await DownloadSingleModAsync(serverName, current, cancellationToken).ConfigureAwait(false);
+                            bool ok = await DownloadSingleModAsync(serverName, mod, cancellationToken).ConfigureAwait(false);
                             if (!ok)
-                                lock (failedSync) { failed.Add(current); }
+                                lock (failedSync) { failed.Add(mod); }
                         }
                         finally
                         {
@@ -64,7 +63,7 @@ namespace ZentaNo.Services
                             // when every task finishes. Reports from different threads may arrive
                             // out of order.
                             int done = Interlocked.Increment(ref completed);
-                            if (progress != null) progress.Report(new ModProgress(done, total, current));
+                            if (progress != null) progress.Report(new ModProgress(done, total, mod));
                         }
                     }, cancellationToken));
                 }
