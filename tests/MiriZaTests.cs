@@ -48,7 +48,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task R1_SignInCheckStoredSessionAndLogOut()
+        public async Task SignInCheckStoredSessionAndLogOut()
         {
             using (var site = new MiriZaSite(
                 ("auth.php", 200, "{\"success\":true,\"sessionToken\":\"" + Token + "\",\"username\":\" Rustam \"}"),
@@ -82,7 +82,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task R2_ServerListAndStatuses()
+        public async Task ServerListAndStatuses()
         {
             using (var site = new MiriZaSite(
                 ("servers.php", 200, "{\"success\":true,\"servers\":["
@@ -109,7 +109,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task R3_CharacterAndPluginOptions()
+        public async Task CharacterAndPluginOptions()
         {
             const string plugins = "{\"success\":true,\"canEdit\":true,\"plugins\":[{\"code\":\"kits\",\"loaded\":true,"
                 + "\"options\":[{\"code\":\"autokit\",\"name\":\"Набор при входе\",\"value\":";
@@ -139,7 +139,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void R4_FindSteamAndRustThenStartSteamOrInstall()
+        public void FindSteamAndRustThenStartSteamOrInstall()
         {
             string steam = Folder("Steam");
             string rust = Folder("Steam", "steamapps", "common", "RustStaging");
@@ -176,7 +176,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task R5_PlayGetsAddressAndLaunchesSteamOnIt()
+        public async Task PlayGetsAddressAndLaunchesSteamOnIt()
         {
             AuthResult join, denied;
             using (var site = new MiriZaSite(
@@ -199,7 +199,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void R6_SettingsRoundTripAndDefaults()
+        public void SettingsRoundTripAndDefaults()
         {
             Assert.StartsWith(_root, AppConfig.DataDirectory);
             LauncherSettings missing = SettingsStore.Load();

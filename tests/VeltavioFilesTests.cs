@@ -111,7 +111,7 @@ namespace QuaraTia.Tests
         public void Report(SyncProgress value) { lock (Reports) Reports.Add(value); }
     }
 
-    /// <summary>The module's jobs S4–S7, called as ServerView and ShellWindow call them.</summary>
+    /// <summary>The module's file, installer, launch and voice jobs, called as ServerView and ShellWindow call them.</summary>
     [Collection("VeltavioFiles")]
     public class VeltavioFilesTests : IDisposable
     {
@@ -138,7 +138,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void S4_LocatorDescribesAGameFolderLaidOutOnDisk()
+        public void LocatorDescribesAGameFolderLaidOutOnDisk()
         {
             // GameLocator writes '/' as '\', so on Mono the folder is a single name in the working
             // directory; the settings value comes quoted and with a trailing slash.
@@ -162,7 +162,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void S4_EnsureDownloadedKeepsAGoodPackageAndRefusesABadHash()
+        public void EnsureDownloadedKeepsAGoodPackageAndRefusesABadHash()
         {
             _gate.Configure(new { gate = _gate.Gate, sampUrl = _gate.InstallerUrl, sampSize = _gate.Installer.Length, sampSha256 = VeltavioFilesGate.Sha(_gate.Installer).ToUpperInvariant() });
             SampPackage package = SampInstaller.PackageFor(ServerConfig.Load());
@@ -191,7 +191,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void S5_SyncDownloadsAChangedFileKeepsAnUnchangedOneAndRefusesAPathOutOfTheFolder()
+        public void SyncDownloadsAChangedFileKeepsAnUnchangedOneAndRefusesAPathOutOfTheFolder()
         {
             string game = Path.GetFullPath(Folder("veltavio-sync-" + _id));
             byte[] same = Encoding.ASCII.GetBytes("same");
@@ -242,7 +242,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task S6_TicketNickArgumentsAndLibrariesHandedToTheInjector()
+        public async Task TicketNickArgumentsAndLibrariesHandedToTheInjector()
         {
             _gate.Ticket = new { success = true, nick = " Ivan_Ivanov ", voice = new { port = 7790, key = new string('a', 32) } };
             _gate.Configure(new { gate = _gate.Gate });
@@ -271,13 +271,13 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void S7_VoiceLinkReachesReadyWithALocalPeerAndSendsAFrame()
+        public void VoiceLinkReachesReadyWithALocalPeerAndSendsAFrame()
         {
             Link(IPAddress.Loopback);
         }
 
         [Fact]
-        public void S7_VoiceLinkKeepsReceivingFromAnIpv6Gate()
+        public void VoiceLinkKeepsReceivingFromAnIpv6Gate()
         {
             if (!Socket.OSSupportsIPv6) return;
             Link(IPAddress.IPv6Loopback);
@@ -324,7 +324,7 @@ namespace QuaraTia.Tests
         }
     }
 
-    /// <summary>The rules S4–S7 rest on.</summary>
+    /// <summary>The rules those jobs rest on.</summary>
     public class VeltavioFilesRuleTests
     {
         [Theory]

@@ -93,7 +93,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task S1_EntersWithLauncherTokenSignsInRefusesAndReportsAnUnreachableGate()
+        public async Task EntersWithLauncherTokenSignsInRefusesAndReportsAnUnreachableGate()
         {
             var game = new VELTAVIO.Game();
             _gate.Reply("enter.php", 200, new { success = true, login = "Player", token = Token });
@@ -119,7 +119,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task S2_GateInfoResolvesToServersAndTheGamePortAnswersTheQuery()
+        public async Task GateInfoResolvesToServersAndTheGamePortAnswersTheQuery()
         {
             _gate.Reply("info.php", 200, new
             {
@@ -170,7 +170,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public async Task S3_AccountsAreParsedPerServerAndACharacterIsCreated()
+        public async Task AccountsAreParsedPerServerAndACharacterIsCreated()
         {
             var gate = new GateClient(ServerConfig.Load().Gate);
             _gate.Reply("accounts.php", 200, new
@@ -205,7 +205,7 @@ namespace QuaraTia.Tests
         }
 
         [Fact]
-        public void S8_SettingsSurviveARoundTrip()
+        public void SettingsSurviveARoundTrip()
         {
             var saved = new LauncherSettings { GamePath = @"C:\Games\GTA San Andreas", ServerId = 2, Nick = "Ivan_Ivanov", MinimizeOnLaunch = false, VoiceEnabled = false };
             Assert.True(SettingsStore.Save(saved));

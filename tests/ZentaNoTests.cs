@@ -150,7 +150,7 @@ namespace QuaraTia.Tests
             ZentaNoSite.Use();
         }
 
-        // M1: the hub signs in through Game.LoginAsync; ShellWindow restores the session.
+        // The hub signs in through Game.LoginAsync; ShellWindow restores the session.
         [Theory]
         [InlineData("steve", ZentaNoSite.Password, "Ok", "")]
         [InlineData("alex", ZentaNoSite.Password, "Rejected", "не активирован")]
@@ -172,7 +172,7 @@ namespace QuaraTia.Tests
                          new object[] { user.Username, user.Uuid, user.AccessToken, user.Width, user.Height, user.Memory });
         }
 
-        // M2: ShellWindow.EnterAsync prepares the client before the server list opens.
+        // ShellWindow.EnterAsync prepares the client before the server list opens.
         [Fact]
         public async Task PreparingDownloadsMissingClientFilesOnce()
         {
@@ -203,7 +203,7 @@ namespace QuaraTia.Tests
             Assert.Equal(new[] { "GET /files/client/manifest.json" }, ZentaNoSite.Requests.Skip(requests).ToArray());
         }
 
-        // M3: the server list shows live player counts through MinecraftPing.
+        // The server list shows live player counts through MinecraftPing.
         [Fact]
         public async Task PingReadsPlayerCountsAndReportsDownServers()
         {
@@ -234,7 +234,7 @@ namespace QuaraTia.Tests
             Assert.Same(MinecraftPing.Status.Down, down);
         }
 
-        // M4: ServerView.PlayButton_Click up to the command line GameLaunchService.Launch starts.
+        // ServerView.PlayButton_Click up to the command line GameLaunchService.Launch starts.
         [Fact]
         public async Task PlayChecksActivationFetchesServersDatAndModsAndBuildsTheJavaCommandLine()
         {
@@ -273,7 +273,7 @@ namespace QuaraTia.Tests
                 + " --accessToken tok-steve --width 1280 --height 720 --server 127.0.0.1", line);
         }
 
-        // M5: SettingsView loads the settings and saves them back, clamped.
+        // SettingsView loads the settings and saves them back, clamped.
         [Fact]
         public async Task SettingsLoadAndSaveClamped()
         {
