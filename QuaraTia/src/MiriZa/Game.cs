@@ -7,7 +7,7 @@ namespace MiriZa
     // Описание игры Rust для хаба: вход, модуль и выход.
     internal sealed class Game : GameDescriptor
     {
-        public override string Code { get { return "rust"; } }
+        public override string Code { get { return ShellWindow.GameCode; } }
 
         public override string Title { get { return "Rust"; } }
 

@@ -22,7 +22,7 @@ namespace MiriZa.Services
 				throw new InvalidOperationException("Сайт не сообщил адрес сервера. Попробуйте нажать «ИГРАТЬ» ещё раз.");
 
 			string steamPath = string.IsNullOrWhiteSpace(steamFolder) ? null :
-				Path.Combine(steamFolder, "steam.exe");
+				Path.Combine(steamFolder, GameLocator.SteamExe);
 
 			if (steamPath == null || !File.Exists(steamPath))
 				throw new FileNotFoundException("Не найден steam.exe. Укажите папку Steam в настройках лаунчера.");
@@ -54,7 +54,7 @@ namespace MiriZa.Services
 		public static void StartSteam(string steamFolder)
 		{
 			string steamPath = string.IsNullOrWhiteSpace(steamFolder) ? null :
-				Path.Combine(steamFolder, "steam.exe");
+				Path.Combine(steamFolder, GameLocator.SteamExe);
 
 			if (steamPath == null || !File.Exists(steamPath))
 				throw new FileNotFoundException("Не найден steam.exe. Укажите папку Steam в настройках лаунчера.");
